@@ -1827,7 +1827,7 @@ namespace BradeBex.General
                     double winRate = GetRawWinRateNew(hand, row, 0);
                     if (0d >= winRate)
                     {
-                        Console.WriteLine("Win Rate Error: {0} vs {1}", hand, s_sampledHandRanks[row]);
+                        Console.WriteLine("Win Rate Error: {0} vs {1}", hand, row + 1);
                     }
                 }
             }
@@ -2442,7 +2442,7 @@ namespace BradeBex.General
                 // with equal ranks replace it.
                 for (int index = 0; index < s_rangeVsRangeTable.Size; index++)
                 {
-                    s_rangeVsRangeTable.SetValue(index, index, (double)DoubleToUshort(0.5));
+                    s_rangeVsRangeTable.SetValue(index, index, DoubleToUshort(0.5));
                 }
 
                 // Read the range versus range simulations

@@ -234,7 +234,7 @@ namespace BradeBex.General
                 if ('p' == card[1]) card = string.Format("{0}s", card[0]);
                 return card;
             }
-            else if (2 < card.Length)
+            else if (2 < card.Length && !card.Contains(MICROGAMING_CARD_SEPARATOR[0]))
             {
                 card = card.Replace(" ", "");
             }

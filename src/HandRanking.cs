@@ -752,7 +752,7 @@ namespace BradeBex.General {
                 for (int r = 0; r < this.Hands.Count; ++r) {
                     double rwrHvR = GetRawWinRate(handA, r, 0);
                     if (0.0 >= rwrHvR) {
-                        System.Console.WriteLine(String.Format("Win Rate Error: {0} vs {1}", handA, this.SampledHandRankings[r]));
+                        System.Console.WriteLine(String.Format("Win Rate Error: {0} vs {1}", handA, r + 1));
                     }
                 }
             }

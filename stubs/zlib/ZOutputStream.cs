@@ -1,0 +1,79 @@
+// Stand-in for the zlib.net library (namespace zlib), which no package registry serves. It holds
+// only what BradeBex.General calls and hands the work to System.IO.Compression.ZLibStream, so the
+// data is in zlib format (RFC 1950). Any level deflates at the framework's optimal level.
+using System;
+using System.IO;
+using System.IO.Compression;
+
+namespace zlib
+{
+    public sealed class zlibConst
+    {
+        public const int Z_DEFAULT_COMPRESSION = -1;
+    }
+
+    /// <summary>
+    /// Built with a level, deflates what is written into the target stream; built without one,
+    /// inflates what is written into it. Closing finishes the output into the target, which stays
+    /// open.
+    /// </summary>
+    public class ZOutputStream : Stream
+    {
+        private Stream m_target;
+        private ZLibStream m_deflater = null;
+        private MemoryStream m_compressed = null;
+
+        public ZOutputStream(Stream target, int level)
+        {
+            m_target = target;
+            m_deflater = new ZLibStream(target, CompressionLevel.Optimal, true);
+        }
+
+        public ZOutputStream(Stream target)
+        {
+            m_target = target;
+            m_compressed = new MemoryStream();
+        }
+
+        public override void Write(byte[] buffer, int offset, int count)
+        {
+            if (m_deflater != null)
+            {
+                m_deflater.Write(buffer, offset, count);
+            }
+            else
+            {
+                m_compressed.Write(buffer, offset, count);
+            }
+        }
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing && m_deflater != null)
+            {
+                m_deflater.Dispose();
+                m_deflater = null;
+            }
+            else if (disposing && m_compressed != null)
+            {
+                m_compressed.Position = 0;
+                using (ZLibStream inflater = new ZLibStream(m_compressed, CompressionMode.Decompress))
+                {
+                    inflater.CopyTo(m_target);
+                }
+                m_compressed = null;
+            }
+            base.Dispose(disposing);
+        }
+
+        public override bool CanRead { get { return false; } }
+        public override bool CanSeek { get { return false; } }
+        public override bool CanWrite { get { return true; } }
+        public override long Length { get { throw new NotSupportedException(); } }
+        public override long Position { get { throw new NotSupportedException(); } set { throw new NotSupportedException(); } }
+        public override void Flush() { }
+        public override int Read(byte[] buffer, int offset, int count) { throw new NotSupportedException(); }
+        public override long Seek(long offset, SeekOrigin origin) { throw new NotSupportedException(); }
+        public override void SetLength(long value) { throw new NotSupportedException(); }
+    }
+}
