@@ -29,6 +29,7 @@ namespace BradeBex.General.Tests
                 "xx,3,10,70.00,30.00",
                 "xx,1,0,2,0,3,0,50.00,30.00,20.00",
                 "xx,2,0,4,0,3,0,40.00,35.00,25.00",
+                "AKs,40,0,0.00,100.00",
                 "not a row",
             });
             HandRanking ranking = new HandRanking(HandRankingManager.HandRankingKey.DeckWinRates, EmbeddedWinRates());
@@ -80,6 +81,8 @@ namespace BradeBex.General.Tests
             HandRanking reread = new HandRanking(HandRankingManager.HandRankingKey.DeckWinRates, File.ReadAllBytes(fileName));
             File.Delete(fileName);
             AssertSimulationText(reread);
+            // The save's check only prints a zero rate, even past the 26 sampled ranks.
+            Assert.Equal(0.0, reread.GetWinRate(0, "AKs", 40));
             Assert.Equal(ranking.GetWinRate(0, "QQ", 40, 0, 100), reread.GetWinRate(0, "QQ", 40, 0, 100));
         }
 
