@@ -507,7 +507,9 @@ namespace BradeBex.General
             }
 
             int holdCount = 0;
-            double range = 0d;
+            // Starts 0.0001 low, as ToHandString allows for rounding, so the hand that reaches
+            // handRange is counted.
+            double range = -0.0001;
             missingCards = DeckUtil.NormalizeHand(missingCards);
             switch (GetHandType(missingCards))
             {
@@ -553,7 +555,7 @@ namespace BradeBex.General
                                 holdCount += (missingCards[0] == hand[0] || missingCards[1] == hand[0]) ? 3 : 6;
                                 break;
                             case HandType.Suited:
-                                holdCount += (missingCards[0] == hand[0] || missingCards[1] == hand[1]) ? 3 : 4;
+                                holdCount += (missingCards[0] == hand[0] || missingCards[0] == hand[1] || missingCards[1] == hand[0] || missingCards[1] == hand[1]) ? 3 : 4;
                                 break;
                             case HandType.Unsuited:
                                 if (missingCards[0] == hand[0])
@@ -562,7 +564,7 @@ namespace BradeBex.General
                                 }
                                 else
                                 {
-                                    holdCount += (missingCards[1] == hand[1]) ? 9 : 12;
+                                    holdCount += (missingCards[0] == hand[1] || missingCards[1] == hand[0] || missingCards[1] == hand[1]) ? 9 : 12;
                                 }
                                 break;
                         }
@@ -912,13 +914,13 @@ namespace BradeBex.General
         }
 
         /// <summary>
-        /// Returns the first hand whose cumulative range reaches the given range: 0.01 → AKs. A
-        /// range above the final sum returns an empty string.
+        /// Returns the first hand whose cumulative range, with 0.0001 added for rounding, reaches
+        /// the given range: 0.01 → AKs. A range above the final sum returns an empty string.
         /// </summary>
         public static string ToHandString(double range)
         {
             string result = string.Empty;
-            double handRange = 0d;
+            double handRange = 0.0001;
             foreach (string hand in s_strHands)
             {
                 handRange += GetHandPercentage(hand);
@@ -1355,9 +1357,9 @@ namespace BradeBex.General
             foreach (string hand in s_strHands)
             {
                 double handRange = ToHandRange(hand);
-                // The first hand whose cumulative range passes the limit ends the scan, so a
-                // straddling hand is left out.
-                if (handRange > range)
+                // The first hand whose cumulative range passes the limit by more than 0.0001 of
+                // rounding ends the scan, so a straddling hand is left out.
+                if (handRange > range + 0.0001)
                 {
                     break;
                 }
@@ -1690,8 +1692,8 @@ namespace BradeBex.General
 
         #region Hand Simulation Methods
         /// <summary>
-        /// Ranks go to the batch file plus one, so the last sample appears as 170. Sample pairs are
-        /// written with the first ≤ second: 26 · 27 / 2 = 351 lines.
+        /// Each rank 1-169 goes to the batch file after a 0, then the sampled ranks in pairs with
+        /// the first ≤ second: 26 · 27 / 2 = 351 lines.
         /// </summary>
         public static void WriteHandSimsBatchFile(string fileName)
         {
@@ -1707,7 +1709,7 @@ namespace BradeBex.General
                     {
                         if (handRank1 <= handRank2)
                         {
-                            writer.WriteLine("call DoAllHands.bat {0} {1}", handRank1 + 1, handRank2 + 1);
+                            writer.WriteLine("call DoAllHands.bat {0} {1}", handRank1, handRank2);
                         }
                     }
                 }
@@ -2124,7 +2126,10 @@ namespace BradeBex.General
                 {
                     double winRateMinMin = winRates.GetValue(minSample1, minSample2, playerIndex);
                     double winRateMinMax = winRates.GetValue(minSample1, maxSample2, playerIndex);
-                    double winRateMaxMin = winRates.GetValue(maxSample1, minSample2, playerIndex);
+                    // Both ranks between the same two samples: that cell lies below the diagonal and
+                    // is read through its mirror, with players 1 and 2 swapped.
+                    double winRateMaxMin = (maxSample1 <= minSample2) ? winRates.GetValue(maxSample1, minSample2, playerIndex)
+                        : winRates.GetValue(minSample2, maxSample1, (0 == playerIndex) ? 0 : 3 - playerIndex);
                     double winRateMaxMax = winRates.GetValue(maxSample1, maxSample2, playerIndex);
                     int minHandIndex1 = s_handIndexMap[handIndex1].MinHandIndex;
                     int maxHandIndex1 = s_handIndexMap[handIndex1].MaxHandIndex;

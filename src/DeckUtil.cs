@@ -883,7 +883,7 @@ namespace BradeBex.General
             ++count;
             if (0 < max)
             {
-                return 1;
+                return hands.Count;
             }
 
             for (int i = 0; i < hands.Count; i++)

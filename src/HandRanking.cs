@@ -908,8 +908,8 @@ namespace BradeBex.General {
         /// <summary>
         /// Fraction of the opponent's two-card holdings, out of the 1225 left once the two known
         /// cards are removed, that fall in the top handRange of hands. Hands are taken whole, in
-        /// order, while the cumulative percentage stays within handRange. Each count leaves out
-        /// combos that need a removed card.
+        /// order, while the cumulative percentage stays within handRange (give or take 0.0001 of
+        /// rounding). Each count leaves out combos that need a removed card.
         /// </summary>
         public double ComputeHoldRange(string missingCards, double handRange) {
             if (0.0 >= handRange) {
@@ -918,7 +918,9 @@ namespace BradeBex.General {
                 return 1.0;
             }
             int handCount = 0;
-            double rangeToHand = 0.0;
+            // Starts 0.0001 low, as ToHandString allows for rounding, so the hand that reaches
+            // handRange is counted.
+            double rangeToHand = -0.0001;
             missingCards = DeckUtil.NormalizeHand(missingCards);
             switch (DeckUtil.GetHandType(missingCards)) {
                 case DeckUtil.HandType.Pair: {
@@ -961,7 +963,7 @@ namespace BradeBex.General {
                                     }
                                 case DeckUtil.HandType.Suited: {
                                         // XXsYs:
-                                        handCount += (missingCards[0] == hand[0] || missingCards[1] == hand[1] ? 3 : 4);
+                                        handCount += (missingCards[0] == hand[0] || missingCards[0] == hand[1] || missingCards[1] == hand[0] || missingCards[1] == hand[1] ? 3 : 4);
                                         break;
                                     }
                                 // Example: holding AKs leaves 3 aces and 3 kings, which make 9
@@ -970,7 +972,7 @@ namespace BradeBex.General {
                                         // XXsYYo:
                                         handCount += (missingCards[0] == hand[0]
                                                                       ? (missingCards[1] == hand[1] ? 6 : 9)
-                                                                      : (missingCards[1] == hand[1] ? 9 : 12));
+                                                                      : ((missingCards[0] == hand[1] || missingCards[1] == hand[0] || missingCards[1] == hand[1]) ? 9 : 12));
                                         break;
                                     }
                             }
@@ -1047,7 +1049,7 @@ namespace BradeBex.General {
                 double handRanges = 0.0;
                 foreach (string hand in this.Hands) {
                     handRanges = ToHandRange(hand);
-                    if (handRanges > range) {
+                    if (handRanges > range + 0.0001) {
                         break;
                     }
                     int rank1Index = DeckUtil.RankToIndex(hand[0]);

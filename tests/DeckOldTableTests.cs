@@ -77,6 +77,20 @@ namespace BradeBex.General.Tests
             Assert.Equal(new[] { 3, 22 }, new[] { DeckOld.GetWinRateArrayColumn(5, 2), DeckOld.GetWinRateArrayColumn(20, 22) });
         }
 
+        [Theory]
+        [InlineData(100, 100)]
+        [InlineData(100, 105)]
+        [InlineData(12, 12)]
+        [InlineData(45, 50)]
+        public void EmbeddedWinRatesBetweenTheSameTwoSamples(int rank1, int rank2)
+        {
+            for (int player = 0; player < 3; player++)
+            {
+                Assert.Equal(Ranking.GetWinRate(player, "AA", rank1, 0, rank2), DeckOld.GetWinRate("AA", rank1, rank2, player), 9);
+            }
+            Assert.InRange(DeckOld.GetWinRate("AA", rank1, rank2, 0), 0.5, 0.9);
+        }
+
         [Fact]
         public void EmbeddedEquityGridAnswersThreeWayAndHeadsUp()
         {
@@ -131,7 +145,7 @@ namespace BradeBex.General.Tests
                 DeckOld.WriteHandSimsBatchFile(batchFile);
                 string[] lines = File.ReadAllLines(batchFile);
                 Assert.Equal(169 + 26 * 27 / 2, lines.Length);
-                Assert.Equal(new[] { "call DoAllHands.bat 0 1", "call DoAllHands.bat 2 2", "call DoAllHands.bat 170 170" }, new[] { lines[0], lines[169], lines[lines.Length - 1] });
+                Assert.Equal(new[] { "call DoAllHands.bat 0 1", "call DoAllHands.bat 1 1", "call DoAllHands.bat 169 169" }, new[] { lines[0], lines[169], lines[lines.Length - 1] });
                 DeckOld.WriteRangeVersusRangeBatchFile(batchFile);
                 lines = File.ReadAllLines(batchFile);
                 Assert.Equal(169 * 168 / 2, lines.Length);

@@ -114,6 +114,12 @@ namespace BradeBex.General.Tests
             Assert.Equal(0, ((compressed[0] << 8) + compressed[1]) % 31);
             FileUtil.DecompressFile(packed, back);
             Assert.Equal(File.ReadAllBytes(plain), File.ReadAllBytes(back));
+            // An empty file still gives a whole zlib stream, as zlib.compress(b'') does.
+            File.WriteAllText(plain, string.Empty);
+            FileUtil.CompressFile(plain, packed);
+            Assert.Equal(new byte[] { 0x78, 0x9C, 0x03, 0x00, 0x00, 0x00, 0x00, 0x01 }, File.ReadAllBytes(packed));
+            FileUtil.DecompressFile(packed, back);
+            Assert.Empty(File.ReadAllBytes(back));
             Directory.Delete(folder, true);
         }
     }

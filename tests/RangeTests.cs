@@ -55,7 +55,7 @@ namespace BradeBex.General.Tests
             bool[,] mask = new bool[13, 13];
             Assert.Equal(1.0, DeckUtil.ComputeExactHandRange(ref mask, hand => 1.0));
             Assert.Equal(1.0, DeckUtil.HandRangeFromMask(mask), 12);
-            Assert.Equal(1, DeckUtil.ComputeApproximateHandRank(hand => 1.0));
+            Assert.Equal(169, DeckUtil.ComputeApproximateHandRank(hand => 1.0));
             Assert.Equal(1.0, DeckOld.ComputeHandRange(hand => 1.0));
             DeckOld.ComputeExactHandRange(ref mask, hand => 1.0);
             Assert.Equal(1.0, DeckOld.HandRangeFromMask(mask), 12);
@@ -112,6 +112,58 @@ namespace BradeBex.General.Tests
         {
             Assert.Equal(expected, Ranking.ToString(range));
             Assert.Equal(expected, DeckOld.ToString(range));
+        }
+
+        [Fact]
+        public void RangesOfTheTopNHandsHoldTheNthHand()
+        {
+            for (int rank = 1; rank <= 169; rank++)
+            {
+                Assert.Equal(DeckOld.ToHandString(rank), DeckOld.ToHandString(DeckOld.ToHandRange(rank)));
+            }
+            // J9 is rank 77 and 98s rank 84; a range well short of J9 leaves it out.
+            Assert.Contains(",J9+", Ranking.ToString(Ranking.ToHandRange(77)));
+            Assert.Contains(",J9+", DeckOld.ToString(DeckOld.ToHandRange(77)));
+            Assert.Contains(",98s+", DeckOld.ToString(DeckOld.ToHandRange(84)));
+            Assert.Equal(DeckOld.ToString(DeckOld.ToHandRange(76)), DeckOld.ToString(DeckOld.ToHandRange(77) - 0.001));
+            Assert.Equal(Ranking.ToString(Ranking.ToHandRange(76)), Ranking.ToString(Ranking.ToHandRange(77) - 0.001));
+            Assert.Equal("32", DeckOld.ToHandString(1.0));
+        }
+
+        /// <summary>
+        /// Combos of a hand class that use neither known card.
+        /// </summary>
+        private static int CombosLeft(string hand, string known1, string known2)
+        {
+            int count = 0;
+            foreach (char suit1 in "cdhs")
+            {
+                foreach (char suit2 in "cdhs")
+                {
+                    string card1 = hand[0].ToString() + suit1, card2 = hand[1].ToString() + suit2;
+                    bool fits = (hand[0] == hand[1]) ? suit1 < suit2 : (3 == hand.Length) == (suit1 == suit2);
+                    if (fits && card1 != known1 && card1 != known2 && card2 != known1 && card2 != known2)
+                    {
+                        count++;
+                    }
+                }
+            }
+            return count;
+        }
+
+        [Theory]
+        [InlineData("KQs", "Kh", "Qh")]
+        [InlineData("KQ", "Kh", "Qd")]
+        [InlineData("77", "7h", "7d")]
+        public void HoldRangeOfTheTopNHandsMatchesACountOfTheHoldingsLeft(string known, string card1, string card2)
+        {
+            int combos = 0;
+            for (int rank = 1; rank <= 169; rank++)
+            {
+                combos += CombosLeft(Ranking.Hands[rank - 1], card1, card2);
+                Assert.Equal(combos / 1225.0, Ranking.ComputeHoldRange(known, Ranking.ToHandRange(rank)), 12);
+                Assert.Equal(combos / 1225.0, DeckOld.ComputeHoldRange(known, DeckOld.ToHandRange(rank)), 12);
+            }
         }
 
         [Theory]

@@ -22,6 +22,7 @@ namespace zlib
         private Stream m_target;
         private ZLibStream m_deflater = null;
         private MemoryStream m_compressed = null;
+        private bool m_wrote = false;
 
         public ZOutputStream(Stream target, int level)
         {
@@ -40,6 +41,7 @@ namespace zlib
             if (m_deflater != null)
             {
                 m_deflater.Write(buffer, offset, count);
+                m_wrote |= 0 < count;
             }
             else
             {
@@ -53,6 +55,12 @@ namespace zlib
             {
                 m_deflater.Dispose();
                 m_deflater = null;
+                if (!m_wrote)
+                {
+                    // ZLibStream writes nothing for no data; zlib's stream of it is the header,
+                    // an empty final fixed block and the Adler-32 of nothing (1).
+                    m_target.Write(new byte[] { 0x78, 0x9C, 0x03, 0x00, 0x00, 0x00, 0x00, 0x01 }, 0, 8);
+                }
             }
             else if (disposing && m_compressed != null)
             {
