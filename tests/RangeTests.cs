@@ -86,6 +86,7 @@ namespace BradeBex.General.Tests
                 Assert.Equal(hand, Ranking.ToHandString(rank));
                 Assert.Equal(hand, DeckOld.ToHandString(rank));
                 Assert.Equal(hand, DeckOld.ToHandString(range - 0.00001));
+                Assert.Equal(hand, DeckOld.ToHandString(DeckOld.ToHandRange(rank)));
             }
             // A range maps to the first hand whose cumulative range passes it: 0.0121 is past AKs.
             Assert.Equal(new[] { 22, 3 }, new[] { Ranking.ToHandCount(0.0121), Ranking.ToHandRank(0.0121) });
@@ -117,10 +118,6 @@ namespace BradeBex.General.Tests
         [Fact]
         public void RangesOfTheTopNHandsHoldTheNthHand()
         {
-            for (int rank = 1; rank <= 169; rank++)
-            {
-                Assert.Equal(DeckOld.ToHandString(rank), DeckOld.ToHandString(DeckOld.ToHandRange(rank)));
-            }
             // J9 is rank 77 and 98s rank 84; a range well short of J9 leaves it out.
             Assert.Contains(",J9+", Ranking.ToString(Ranking.ToHandRange(77)));
             Assert.Contains(",J9+", DeckOld.ToString(DeckOld.ToHandRange(77)));
