@@ -33,7 +33,8 @@ namespace BradeBex.General
 			//creating cryptostream object to provide encryption
 			CryptoStream DES3Encrypt = new CryptoStream( mStream, keyDES3.CreateEncryptor(),
 				CryptoStreamMode.Write);
-			DES3Encrypt.Write( encoding.GetBytes(input),0,encoding.GetByteCount(input));
+			// UTF-8, as Decrypt's StreamReader reads it back; ASCII text gives the same bytes.
+			DES3Encrypt.Write( Encoding.UTF8.GetBytes(input),0,Encoding.UTF8.GetByteCount(input));
 			//reading data from stream object
 			DES3Encrypt.FlushFinalBlock();
 			byte[] buff=mStream.ToArray();

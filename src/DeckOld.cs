@@ -2064,6 +2064,10 @@ namespace BradeBex.General
             }
             if (includeHandRank2 == 0)
             {
+                if (2 == playerIndex)
+                {
+                    return 0d;
+                }
                 return GetWinRate(hand, includeHandRank1, playerIndex);
             }
 
@@ -2164,8 +2168,9 @@ namespace BradeBex.General
             double winRate = 0d;
             if (includeHandRank2 == 0)
             {
-                double includeWinRate = GetWinRate(hand, includeHandRank1, playerIndex);
-                double excludeWinRate = GetWinRate(hand, excludeHandRank1, playerIndex);
+                // Read through the three-way overload, which scores the absent second opponent 0.
+                double includeWinRate = GetWinRate(hand, includeHandRank1, includeHandRank2, playerIndex);
+                double excludeWinRate = GetWinRate(hand, excludeHandRank1, includeHandRank2, playerIndex);
                 double includeCount = ToHandCount(includeHandRank1);
                 double excludeCount = ToHandCount(excludeHandRank1);
                 winRate = (includeWinRate * includeCount - excludeWinRate * excludeCount) / (includeCount - excludeCount);
@@ -2190,6 +2195,10 @@ namespace BradeBex.General
         {
             if (includeHandRank1 == 0)
             {
+                if (1 == playerIndex)
+                {
+                    return 0d;
+                }
                 if (playerIndex != 0)
                 {
                     playerIndex = 1;

@@ -194,17 +194,17 @@ namespace BradeBex.General
                 case 2:
                     rank0 = chars[0];
                     rank1 = chars[1];
-                    suit0 = DeckUtil.SUITS[s_random.Next(3)];
+                    suit0 = DeckUtil.SUITS[s_random.Next(DeckUtil.SUITS.Length)];
                     suit1 = suit0;
                     while (suit1 == suit0)
                     {
-                        suit1 = DeckUtil.SUITS[s_random.Next(3)];
+                        suit1 = DeckUtil.SUITS[s_random.Next(DeckUtil.SUITS.Length)];
                     }
                     break;
                 case 3:
                     rank0 = chars[0];
                     rank1 = chars[1];
-                    suit0 = DeckUtil.SUITS[s_random.Next(3)];
+                    suit0 = DeckUtil.SUITS[s_random.Next(DeckUtil.SUITS.Length)];
                     suit1 = suit0;
                     break;
                 case 4:

@@ -384,7 +384,7 @@ namespace BradeBex.General
                 // Compressed data is always sent as binary, since ASCII mode would rewrite
                 // line-ending bytes inside it.
                 success = DownloadFileFromWebServer(localPath, userName, password, compressed ? true : binary);
-                if (compressed)
+                if (compressed && success)
                 {
                     // localPath holds the compressed bytes at this point. They are inflated into
                     // tempFile, which then replaces localPath.
@@ -462,6 +462,16 @@ namespace BradeBex.General
                     CompressFile(tempFile, localPath);
                 }
                 success = UploadFileToWebServer(localPath, userName, password, compressed ? true : binary);
+            }
+            catch (System.Exception exception)
+            {
+                log.Warn(exception.Message);
+                log.Warn(exception.StackTrace);
+                success = false;
+            }
+            finally
+            {
+                // The original goes back even when compressing or uploading threw.
                 if (compressed && File.Exists(tempFile))
                 {
                     if (File.Exists(localPath))
@@ -470,12 +480,6 @@ namespace BradeBex.General
                     }
                     File.Move(tempFile, localPath);
                 }
-            }
-            catch (System.Exception exception)
-            {
-                log.Warn(exception.Message);
-                log.Warn(exception.StackTrace);
-                success = false;
             }
             return success;
         }
@@ -543,13 +547,9 @@ namespace BradeBex.General
                         && localName.Length > 0 && !localName.StartsWith("."))
                     {
                         string destFile = Path.Combine(localPath, localName);
-                        // The remote copy is deleted straight after the download and before the
-                        // local write. If decompressing or moving then fails, the exception ends
-                        // the loop and that file exists only as tempFile.
+                        // The remote copy is deleted only after the local write. If decompressing
+                        // or moving fails, the exception ends the loop and the remote copy stays.
                         ftp.DownloadFile(tempFile, fileName);
-
-                        // delete the file after successfully downloading it
-                        ftp.DeleteFile(fileName);
 
                         if (compressed)
                         {
@@ -560,6 +560,9 @@ namespace BradeBex.General
                             // File.Move throws if destFile already exists.
                             File.Move(tempFile, destFile);
                         }
+
+                        // delete the file after successfully downloading it
+                        ftp.DeleteFile(fileName);
                         // tempFile is reused for every entry and must be gone before the next
                         // download.
                         if (File.Exists(tempFile))

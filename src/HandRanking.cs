@@ -267,7 +267,7 @@ namespace BradeBex.General {
                         }
                         winRate[0] *= 0.01;
                         winRate[1] *= 0.01;
-                        SortWinRates(handRank, winRate);
+                        SortWinRates(handRank, winRate, !String.IsNullOrEmpty(hand));
                         SetWinRate(hand, handRank, winRate);
                     } catch (Exception) {                        
                     }
@@ -278,9 +278,11 @@ namespace BradeBex.General {
         /// <summary>
         /// Zero ranks stand for absent players. Raising them to 999 keeps them last while ranks are
         /// reordered, and they are put back to 0 afterwards. When the third rank moves forward, the
-        /// share stored in its new slot is rebuilt as 1 minus the two given shares.
+        /// share stored in its new slot is rebuilt as 1 minus the two given shares. A hand row
+        /// holds the hand's share and the first range's, so when its two ranges swap, the second
+        /// share becomes the other range's.
         /// </summary>
-        private void SortWinRates(int[] handRanks, double[] winRates) {
+        private void SortWinRates(int[] handRanks, double[] winRates, bool handRow) {
             for (int i = 0; i < handRanks.Length; ++i) {
                 if (0 == handRanks[i]) {
                     handRanks[i] = 999;
@@ -297,6 +299,13 @@ namespace BradeBex.General {
                     int tempInt = handRanks[1];
                     handRanks[1] = handRanks[0];
                     handRanks[0] = tempInt;
+                    if (handRow) {
+                        winRates[1] = 1.0 - winRates[0] - winRates[1];
+                    } else {
+                        double tempDub = winRates[0];
+                        winRates[0] = winRates[1];
+                        winRates[1] = tempDub;
+                    }
                 }
             } else if (handRanks[1] > handRanks[2]) {
                 int tempInt = handRanks[1];
@@ -366,8 +375,10 @@ namespace BradeBex.General {
                 winRate2 = winRate1 = 1.0 / 3.0;
             } else if (handRank1 > handRank2) {
                 SetWinRate(handRank2, winRate2, handRank1, winRate1, handRank3);
+                return;
             } else if (handRank2 > handRank3) {
                 SetWinRate(handRank1, winRate1, handRank3, 1.0 - winRate1 - winRate2, handRank2);
+                return;
             }
             int handIndex = HandRankToMinSampleIndex(handRank1);
             GenericCompressedTriangleArray<ushort[]> winRates = WinRatesRvRvR[handIndex];
@@ -491,9 +502,9 @@ namespace BradeBex.General {
             if (String.IsNullOrEmpty(hand)) {
                 return GetWinRate(winnerIndex, includeHandRank1, excludeHandRank1, includeHandRank2);
             } else if (0 == includeHandRank2) {
-                return GetWinRate(winnerIndex, hand, includeHandRank1, excludeHandRank1);
+                return (2 == winnerIndex ? 0.0 : GetWinRate(winnerIndex, hand, includeHandRank1, excludeHandRank1));
             } else if (0 == includeHandRank1) {
-                return GetWinRate(winnerIndex, hand, includeHandRank2, 0, includeHandRank1, excludeHandRank1);
+                return GetWinRateIncludeOnly(winnerIndex, hand, includeHandRank1, includeHandRank2);
             } else {
                 double inclOnly = GetWinRateIncludeOnly(winnerIndex, hand, includeHandRank1, includeHandRank2);
                 double exclOnly = GetWinRateIncludeOnly(winnerIndex, hand, excludeHandRank1, includeHandRank2);
@@ -513,9 +524,12 @@ namespace BradeBex.General {
             if (0 == excludeHandRank2) {
                 return GetWinRate(winnerIndex, hand, includeHandRank1, excludeHandRank1, includeHandRank2);
             }
-            // With the first range empty, the second opponent becomes the only one, so any nonzero
-            // winner maps to index 1.
+            // With the first range empty, its player never wins and the second opponent becomes the
+            // only one, so winner 2 maps to index 1.
             if (0 == includeHandRank1) {
+                if (1 == winnerIndex) {
+                    return 0.0;
+                }
                 if (0 != winnerIndex) {
                     winnerIndex = 1;
                 }
@@ -684,11 +698,12 @@ namespace BradeBex.General {
             }
             // Sorts the ranks ascending one swap per call, remapping the winner index so it stays
             // with its player. Swapping players 0 and 1 exchanges indices 0 and 1; swapping
-            // players 1 and 2 exchanges indices 1 and 2.
-            if (includeHandRank1 > includeHandRank2) {
+            // players 1 and 2 exchanges indices 1 and 2. A rank of 0, an empty range, compares as
+            // the largest (0 - 1 as uint), so empty ranges sort last.
+            if ((uint)(includeHandRank1 - 1) > (uint)(includeHandRank2 - 1)) {
                 winnerIndex = (0 == winnerIndex ? 1 : (1 == winnerIndex ? 0 : 2));
                 return GetWinRateIncludeOnly(winnerIndex, includeHandRank2, includeHandRank1, includeHandRank3);
-            } else if (includeHandRank2 > includeHandRank3) {
+            } else if ((uint)(includeHandRank2 - 1) > (uint)(includeHandRank3 - 1)) {
                 winnerIndex = (0 == winnerIndex ? 0 : (1 == winnerIndex ? 2 : 1));
                 return GetWinRateIncludeOnly(winnerIndex, includeHandRank1, includeHandRank3, includeHandRank2);
             }

@@ -29,10 +29,10 @@ namespace BradeBex.General
 		  HttpWebRequest request = (HttpWebRequest)WebRequest.Create( strUrl);
 
 		  log.Debug( "before GetResponse");
-		  HttpWebResponse response = (HttpWebResponse)request.GetResponse();
+		  using HttpWebResponse response = (HttpWebResponse)request.GetResponse();
 
 		  log.Debug( "before GetResponseStream");
-		  Stream resStream = response.GetResponseStream();
+		  using Stream resStream = response.GetResponseStream();
 		  log.DebugFormat( "resStream={0}", resStream.ToString());
 
 		  string tempString = null;

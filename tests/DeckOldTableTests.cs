@@ -54,11 +54,14 @@ namespace BradeBex.General.Tests
                 // The same file read by HandRanking gives the same answer.
                 Assert.Equal(Ranking.GetWinRate(player, "AKs", 12, 0, 50), shares[player], 9);
                 Assert.Equal(Ranking.GetWinRate(player, "AKs", 12, 6, 50, 3), DeckOld.GetWinRate("AKs", 12, 50, 6, 3, player), 9);
-                Assert.Equal(Ranking.GetWinRate(player, "AKs", 40, 20), DeckOld.GetWinRate("AKs", 40, 0, 20, player), 9);
+                Assert.Equal(Ranking.GetWinRate(player, "AKs", 40, 20, 0), DeckOld.GetWinRate("AKs", 40, 0, 20, player), 9);
             }
             Assert.Equal(1.0, shares.Sum(), 3);
             Assert.Equal(shares[1], DeckOld.GetWinRate("AKs", 50, 12, 2), 9);
             Assert.Equal(DeckOld.GetWinRate("AKs", 12, 1), DeckOld.GetWinRate("AKs", 0, 12, 2), 9);
+            // An absent or empty opponent never wins.
+            Assert.Equal(0.0, DeckOld.GetWinRate("AKs", 12, 0, 2));
+            Assert.Equal(0.0, DeckOld.GetWinRate("AKs", 0, 12, 0, 5, 1));
 
             double tight = DeckOld.GetWinRate(10, 80, 0);
             Assert.InRange(tight, 0.55, 0.75);

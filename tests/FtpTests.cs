@@ -134,6 +134,12 @@ namespace BradeBex.General.Tests
             Assert.False(File.Exists(Path.Combine(m_server.Root, "a.txt")));
             Assert.True(File.Exists(Path.Combine(m_server.Root, "index.htm")));
             Assert.True(File.Exists(Path.Combine(m_server.Root, ".profile")));
+
+            // A name already taken locally stops the plain download, and the remote copy stays.
+            File.WriteAllText(Path.Combine(m_server.Root, "a.txt"), "again");
+            FileUtil.DownloadAllFilesFromWebServer(download, FtpServer.User, FtpServer.Password, true, false);
+            Assert.True(File.Exists(Path.Combine(m_server.Root, "a.txt")));
+            Assert.Equal("a.txt of the hand histories\n", File.ReadAllText(Path.Combine(download, "a.txt")));
         }
 
         [Fact]

@@ -30,6 +30,9 @@ namespace BradeBex.General.Tests
                 "xx,1,0,2,0,3,0,50.00,30.00,20.00",
                 "xx,2,0,4,0,3,0,40.00,35.00,25.00",
                 "AKs,40,0,0.00,100.00",
+                "xx,20,10,40.00,60.00",
+                "AKs,20,14,35.00,25.00",
+                "xx,12,0,1,0,11,0,20.00,30.00,50.00",
                 "not a row",
             });
             HandRanking ranking = new HandRanking(HandRankingManager.HandRankingKey.DeckWinRates, EmbeddedWinRates());
@@ -70,6 +73,19 @@ namespace BradeBex.General.Tests
             Assert.Equal(1.0 / 3.0, ranking.GetWinRate(1, 4, 0, 4, 0, 4), 9);
             Assert.Equal(0.0, ranking.GetWinRate(0, 0, 0, 5));
             Assert.Equal(1.0, ranking.GetWinRate(0, 5, 0, 0));
+            // Rows whose first two ranks are out of order: the shares stay with their players.
+            Assert.Equal(0.60, ranking.GetWinRate(0, 10, 0, 20), 4);
+            Assert.Equal(0.35, ranking.GetWinRate(0, "AKs", 14, 0, 20), 4);
+            Assert.Equal(0.40, ranking.GetWinRate(1, "AKs", 14, 0, 20), 4);
+            Assert.Equal(0.50, ranking.GetWinRate(1, 1, 0, 11, 0, 11), 4);
+            // An empty or absent range never wins, and the others play as if it were not there.
+            Assert.Equal(0.0, ranking.GetWinRate(1, "AKs", 0, 5, 20));
+            Assert.Equal(ranking.GetWinRate(0, "AKs", 20), ranking.GetWinRate(0, "AKs", 0, 5, 20), 9);
+            Assert.Equal(0.0, ranking.GetWinRate(1, "AKs", 0, 0, 20, 5));
+            Assert.Equal(ranking.GetWinRate(1, "AKs", 20, 5), ranking.GetWinRate(2, "AKs", 0, 0, 20, 5), 9);
+            Assert.Equal(0.0, ranking.GetWinRate(2, "AKs", 20, 0, 0));
+            Assert.Equal(0.60, ranking.GetWinRate(1, 0, 0, 10, 0, 20), 4);
+            Assert.Equal(1.0, ranking.GetWinRate(2, 0, 0, 0, 0, 20));
         }
 
         [Fact]

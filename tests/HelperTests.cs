@@ -38,6 +38,7 @@ namespace BradeBex.General.Tests
             Assert.NotEqual(text, encrypted);
             Assert.DoesNotContain("AKs", encrypted);
             Assert.Equal(text, Crypto.Decrypt(encrypted));
+            Assert.Equal("Straße €5", Crypto.Decrypt(Crypto.Encrypt("Straße €5")));
         }
 
         [Fact]
