@@ -1111,14 +1111,14 @@ namespace BradeBex.General {
         /// 13), while rank 11 gives 9 for both.
         /// </summary>
         public int HandRankToMinSampleIndex(int handRank) {
-            return HandIndexexToMinSampleIndexex[handRank - 1];
+            return HandIndexToMinSampleIndex[handRank - 1];
         }
 
         public int HandRankToMaxSampleIndex(int handRank) {
-            return HandIndexexToMaxSampleIndexex[handRank - 1];
+            return HandIndexToMaxSampleIndex[handRank - 1];
         }
 
-        private int[] HandIndexexToMinSampleIndexex {
+        private int[] HandIndexToMinSampleIndex {
             get {
                 if (null == _handIndexToMinSampleIndex) {
                     InitializeHandIndexToSampleIndexArrays();
@@ -1126,7 +1126,7 @@ namespace BradeBex.General {
                 return _handIndexToMinSampleIndex;
             }
         }
-        private int[] HandIndexexToMaxSampleIndexex {
+        private int[] HandIndexToMaxSampleIndex {
             get {
                 if (null == _handIndexToMaxSampleIndex) {
                     InitializeHandIndexToSampleIndexArrays();
