@@ -944,7 +944,7 @@ namespace BradeBex.General
         {
             try
             {
-                using (StreamWriter errorWriter = new StreamWriter((Stream)File.Open(errorFile, FileMode.Create)))
+                using (StreamWriter errorWriter = new StreamWriter(File.Open(errorFile, FileMode.Create)))
                 {
                     using (StreamReader reader = new StreamReader(inputFile))
                     {
@@ -1027,7 +1027,7 @@ namespace BradeBex.General
 
             try
             {
-                using (BinaryWriter writer = new BinaryWriter((Stream)File.Open(outputFile, FileMode.Create)))
+                using (BinaryWriter writer = new BinaryWriter(File.Open(outputFile, FileMode.Create)))
                 {
                     writer.Write(FILE_SIGNATURE);
                     writer.Write(FILE_VERSION);
@@ -1088,7 +1088,7 @@ namespace BradeBex.General
 
             try
             {
-                using (BinaryWriter writer = new BinaryWriter((Stream)File.Open(outputFile, FileMode.Create)))
+                using (BinaryWriter writer = new BinaryWriter(File.Open(outputFile, FileMode.Create)))
                 {
                     writer.Write(FILE_SIGNATURE);
                     writer.Write(FILE_VERSION);
@@ -2115,7 +2115,7 @@ namespace BradeBex.General
                         double highWinRate = winRates.GetValue(minSample1, maxSample2, playerIndex);
                         int minHandIndex = s_handIndexMap[handIndex2].MinHandIndex;
                         int maxHandIndex = s_handIndexMap[handIndex2].MaxHandIndex;
-                        winRate = MathUtil.ComputeLinearInterpolation((double)handIndex2, (double)minHandIndex, (double)maxHandIndex, lowWinRate, highWinRate);
+                        winRate = MathUtil.ComputeLinearInterpolation(handIndex2, minHandIndex, maxHandIndex, lowWinRate, highWinRate);
                     }
                 }
                 else if (minSample2 == maxSample2)
@@ -2124,7 +2124,7 @@ namespace BradeBex.General
                     double highWinRate = winRates.GetValue(maxSample1, minSample2, playerIndex);
                     int minHandIndex = s_handIndexMap[handIndex1].MinHandIndex;
                     int maxHandIndex = s_handIndexMap[handIndex1].MaxHandIndex;
-                    winRate = MathUtil.ComputeLinearInterpolation((double)handIndex1, (double)minHandIndex, (double)maxHandIndex, lowWinRate, highWinRate);
+                    winRate = MathUtil.ComputeLinearInterpolation(handIndex1, minHandIndex, maxHandIndex, lowWinRate, highWinRate);
                 }
                 else
                 {
@@ -2139,9 +2139,9 @@ namespace BradeBex.General
                     int maxHandIndex1 = s_handIndexMap[handIndex1].MaxHandIndex;
                     int minHandIndex2 = s_handIndexMap[handIndex2].MinHandIndex;
                     int maxHandIndex2 = s_handIndexMap[handIndex2].MaxHandIndex;
-                    double lowWinRate = MathUtil.ComputeLinearInterpolation((double)handIndex1, (double)minHandIndex1, (double)maxHandIndex1, winRateMinMin, winRateMaxMin);
-                    double highWinRate = MathUtil.ComputeLinearInterpolation((double)handIndex1, (double)minHandIndex1, (double)maxHandIndex1, winRateMinMax, winRateMaxMax);
-                    winRate = MathUtil.ComputeLinearInterpolation((double)handIndex2, (double)minHandIndex2, (double)maxHandIndex2, lowWinRate, highWinRate);
+                    double lowWinRate = MathUtil.ComputeLinearInterpolation(handIndex1, minHandIndex1, maxHandIndex1, winRateMinMin, winRateMaxMin);
+                    double highWinRate = MathUtil.ComputeLinearInterpolation(handIndex1, minHandIndex1, maxHandIndex1, winRateMinMax, winRateMaxMax);
+                    winRate = MathUtil.ComputeLinearInterpolation(handIndex2, minHandIndex2, maxHandIndex2, lowWinRate, highWinRate);
                 }
             }
             catch (Exception ex)
@@ -2520,7 +2520,7 @@ namespace BradeBex.General
                     }
                 }
                 lines.Sort(new HandSimLineComparer());
-                using (StreamWriter writer = new StreamWriter((Stream)File.Open(outputFile, FileMode.Create)))
+                using (StreamWriter writer = new StreamWriter(File.Open(outputFile, FileMode.Create)))
                 {
                     foreach (string line in lines)
                     {
@@ -2561,7 +2561,7 @@ namespace BradeBex.General
                 }
 
                 // An offsuit hand must not beat its suited version
-                using (StreamWriter writer = new StreamWriter((Stream)File.Open(errorFile, FileMode.Create)))
+                using (StreamWriter writer = new StreamWriter(File.Open(errorFile, FileMode.Create)))
                 {
                     foreach (string key in winRates.Keys)
                     {
@@ -2597,7 +2597,7 @@ namespace BradeBex.General
             {
                 Random random = new Random();
                 string fileName = FileUtil.SourceFolder + "..\\..\\HandSims\\WinRateTest.bat";
-                using (StreamWriter writer = new StreamWriter((Stream)File.Open(fileName, FileMode.Create)))
+                using (StreamWriter writer = new StreamWriter(File.Open(fileName, FileMode.Create)))
                 {
                     for (int test = 0; test < 10000; test++)
                     {
@@ -2653,7 +2653,7 @@ namespace BradeBex.General
         {
             try
             {
-                using (BinaryWriter writer = new BinaryWriter((Stream)File.Open(outputFile, FileMode.Create)))
+                using (BinaryWriter writer = new BinaryWriter(File.Open(outputFile, FileMode.Create)))
                 {
                     writer.Write(FILE_SIGNATURE);
                     writer.Write(FILE_VERSION);

@@ -430,7 +430,7 @@ namespace BradeBex.General
                 case '7':
                 case '8':
                 case '9':
-                    value = (int) rank - 50;
+                    value = rank - '2';
                     break;
                 case 'T':
                 case 't':

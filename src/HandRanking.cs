@@ -904,7 +904,7 @@ namespace BradeBex.General {
         /// Full scale 65535 stands for 1.0, a step of about 0.0000153.
         /// </summary>
         private static double UshortToDouble(ushort n) {
-            return ((double)n / 65535.0);
+            return n / 65535.0;
         }
 
         /// <summary>
@@ -912,7 +912,7 @@ namespace BradeBex.General {
         /// 0..1.
         /// </summary>
         private static ushort DoubleToUshort(double x) {
-            return (ushort)((double)65535 * x);
+            return (ushort)(65535.0 * x);
         }
 
         private static char[] FILE_SIGNATURE = new char[4] { 's', 'n', 'g', 'w' };
@@ -1033,7 +1033,7 @@ namespace BradeBex.General {
             }
 
             // 1225 is 50 choose 2, the holdings left after the two known cards.
-            double winRate = (double)handCount / 1225.0;
+            double winRate = handCount / 1225.0;
             if (0.0 > winRate) {
                 winRate = 0.0;
             } else if (1.0 < winRate) {
