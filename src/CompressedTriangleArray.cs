@@ -37,7 +37,7 @@ namespace BradeBex.General
             {
                 return 1.0 - GetValue(row, col, 0) - GetValue(row, col, 1);
             }
-            return m_values[ValueIndex(row, col, layer)] / 65535.0;
+            return m_values[ValueIndex(row, col, layer)] / (double)ushort.MaxValue;
         }
 
         public void SetValue(int row, int col, double value)
@@ -47,7 +47,7 @@ namespace BradeBex.General
 
         public void SetValue(int row, int col, int layer, double value)
         {
-            m_values[ValueIndex(row, col, layer)] = (ushort)(65535.0 * value);
+            m_values[ValueIndex(row, col, layer)] = (ushort)(ushort.MaxValue * value);
         }
 
         /// <summary>

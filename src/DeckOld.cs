@@ -282,7 +282,7 @@ namespace BradeBex.General
                     }
                 }
             }
-            return (12 * offSuitCount + 4 * suitedCount + 6 * pairCount) / 1326d;
+            return (12 * offSuitCount + 4 * suitedCount + 6 * pairCount) / (double)TOTAL_HAND_COUNT;
         }
         #endregion // Hand Range Mask Methods
 
@@ -693,12 +693,12 @@ namespace BradeBex.General
         /// </summary>
         private static double UshortToDouble(ushort n)
         {
-            return n / 65535d;
+            return n / (double)ushort.MaxValue;
         }
 
         private static ushort DoubleToUshort(double x)
         {
-            return (ushort)(65535d * x);
+            return (ushort)(ushort.MaxValue * x);
         }
 
         private static int RangeToPercent(double range)
@@ -1413,7 +1413,7 @@ namespace BradeBex.General
 
         private static double HandCountToHandRange(int handCount)
         {
-            return handCount / 1326d;
+            return handCount / (double)TOTAL_HAND_COUNT;
         }
 
         /// <summary>

@@ -154,8 +154,8 @@ namespace BradeBex.General
 		///	</returns>
         public static string CardIDToString(int id)
         {
-            int suitIndex = (id - 1) / 13;
-            int rankIndex = id - 1 - suitIndex * 13;
+            int suitIndex = (id - 1) / RANKS.Length;
+            int rankIndex = id - 1 - suitIndex * RANKS.Length;
             return string.Format("{0}{1}", RANKS[rankIndex], SUITS[suitIndex]);
         }
 
@@ -790,7 +790,7 @@ namespace BradeBex.General
             }
 
             // Result computed exactly here
-            result = (12 * (double)numUnsuited + 4 * (double)numSuited + 6 * (double)numPocketPairs) / 1326;
+            result = (12 * numUnsuited + 4 * numSuited + 6 * numPocketPairs) / (double)TOTAL_HAND_COUNT;
             return result;
         }
 
@@ -861,7 +861,7 @@ namespace BradeBex.General
                     }
                 }
             }
-            return ((4 * 3 * unsuited + 4 * suited + (4 * 3 / 2) * pairs)) / 1326.0;
+            return ((4 * 3 * unsuited + 4 * suited + (4 * 3 / 2) * pairs)) / (double)TOTAL_HAND_COUNT;
         }
 
         /// <summary>

@@ -904,7 +904,7 @@ namespace BradeBex.General {
         /// Full scale 65535 stands for 1.0, a step of about 0.0000153.
         /// </summary>
         private static double UshortToDouble(ushort n) {
-            return n / 65535.0;
+            return n / (double)ushort.MaxValue;
         }
 
         /// <summary>
@@ -912,7 +912,7 @@ namespace BradeBex.General {
         /// 0..1.
         /// </summary>
         private static ushort DoubleToUshort(double x) {
-            return (ushort)(65535.0 * x);
+            return (ushort)(ushort.MaxValue * x);
         }
 
         private static char[] FILE_SIGNATURE = new char[4] { 's', 'n', 'g', 'w' };
@@ -1141,8 +1141,8 @@ namespace BradeBex.General {
         /// </summary>
         private void InitializeHandIndexToSampleIndexArrays() {
             if (null == _handIndexToMinSampleIndex) {
-                _handIndexToMinSampleIndex = new int[169];
-                _handIndexToMaxSampleIndex = new int[169];
+                _handIndexToMinSampleIndex = new int[DeckUtil.UNIQUE_HAND_COUNT];
+                _handIndexToMaxSampleIndex = new int[DeckUtil.UNIQUE_HAND_COUNT];
                 for (int i = 0; i < this.SampledHandRankings.Count; ++i) {
                     _handIndexToMinSampleIndex[SampledHandRankings[i] - 1] = _handIndexToMaxSampleIndex[SampledHandRankings[i] - 1] = i;
                     if (i < (this.SampledHandRankings.Count - 1)) {
@@ -1181,8 +1181,8 @@ namespace BradeBex.General {
         private int ToHandCount(int handRank) {
             if (0 >= handRank) {
                 return 0;
-            } else if (handRank >= 169) {
-                return 1326;
+            } else if (handRank >= DeckUtil.UNIQUE_HAND_COUNT) {
+                return DeckUtil.TOTAL_HAND_COUNT;
             } else {
                 return HandRankToHandCount[handRank];
             }
@@ -1233,7 +1233,7 @@ namespace BradeBex.General {
             if (i <= 999) {
                 return _rangeToHandCount[i];
             } else {
-                return 1326;
+                return DeckUtil.TOTAL_HAND_COUNT;
             }
         }
 
@@ -1245,7 +1245,7 @@ namespace BradeBex.General {
             if (i <= 999) {
                 return _rangeToHandRank[i];
             } else {
-                return 169;
+                return DeckUtil.UNIQUE_HAND_COUNT;
             }
         }
 
@@ -1333,7 +1333,7 @@ namespace BradeBex.General {
             }
             ushort[] twoToThree = winRateArray.GetValue(row, column);
             if (2 == winnerIndex) {
-                return UshortToDouble((ushort)(65535 - twoToThree[0] - twoToThree[1]));
+                return UshortToDouble((ushort)(ushort.MaxValue - twoToThree[0] - twoToThree[1]));
             }
             return UshortToDouble(twoToThree[winnerIndex]);
         }
