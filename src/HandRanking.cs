@@ -12,7 +12,7 @@ namespace BradeBex.General {
     /// of 65535.
     /// </summary>
     public class HandRanking {
-        #region HandsSampleIndexMapEntry
+        #region SampleIndexMapEntry
         private struct SampleIndexMapEntry {
             public int MinSampleIndex;
             public int MaxSampleIndex;
