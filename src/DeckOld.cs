@@ -282,7 +282,7 @@ namespace BradeBex.General
                     }
                 }
             }
-            return (12 * offSuitCount + 4 * suitedCount + 6 * pairCount) / (double)TOTAL_HAND_COUNT;
+            return HandCountToHandRange(12 * offSuitCount + 4 * suitedCount + 6 * pairCount);
         }
         #endregion // Hand Range Mask Methods
 

@@ -790,7 +790,7 @@ namespace BradeBex.General
             }
 
             // Result computed exactly here
-            result = (12 * numUnsuited + 4 * numSuited + 6 * numPocketPairs) / (double)TOTAL_HAND_COUNT;
+            result = HandCountToHandRange(12 * numUnsuited + 4 * numSuited + 6 * numPocketPairs);
             return result;
         }
 
@@ -861,7 +861,7 @@ namespace BradeBex.General
                     }
                 }
             }
-            return ((4 * 3 * unsuited + 4 * suited + (4 * 3 / 2) * pairs)) / (double)TOTAL_HAND_COUNT;
+            return HandCountToHandRange(4 * 3 * unsuited + 4 * suited + (4 * 3 / 2) * pairs);
         }
 
         /// <summary>
